@@ -14,6 +14,7 @@ namespace Grabber
         private System.Threading.ManualResetEvent manualResetEvent = new System.Threading.ManualResetEvent(false);
         private Packet _videoPacket;
         private Packet _audioPacket;
+        private RtspClient m_client;
 
         private DateTime m_start = DateTime.Now;
         private double m_audioStartPresentationTimeSeconds = -1;
@@ -58,11 +59,45 @@ namespace Grabber
             }
         }
 
+        private void OnVideoFrame(byte[] data, double presentationTimeSeconds)
+        {
+            if (m_videoStartPresentationTimeSeconds < 0) m_videoStartPresentationTimeSeconds = presentationTimeSeconds;
+            if (!_isToUseVideoData) return;
+            _isToUseVideoData = false;
+            _videoPacket = new Packet(data, m_start.AddSeconds(presentationTimeSeconds - m_videoStartPresentationTimeSeconds));
+            manualResetEvent.Set();
+        }
+
+        private void OnAudioFrame(byte[] data, double presentationTimeSeconds)
+        {
+            if (m_audioStartPresentationTimeSeconds < 0) m_audioStartPresentationTimeSeconds = presentationTimeSeconds;
+            if (!_isToUseAudioData) return;
+            _isToUseAudioData = false;
+            _audioPacket = new Packet(data, m_start.AddSeconds(presentationTimeSeconds - m_audioStartPresentationTimeSeconds));
+            manualResetEvent.Set();
+        }
+
+        private void Release()
+        {
+            System.Threading.SpinWait.SpinUntil(() => !_isRunning || !manualResetEvent.WaitOne(0), 99);
+            _isRunning = false;
+            manualResetEvent.Set();
+            m_client?.Stop();
+        }
+
         private void OnStreamEnded() { Release(); }
 
         private void OnStreamError() { Release(); }
 
         #endregion
+
+        public void Start(string url)
+        {
+            InitializeFields();
+            _isRunning = true;
+            (m_thread = new System.Threading.Thread(StartThreadProc)).Start();
+            (m_client = new RtspClient()).Play(url, OnVideoFrame, OnAudioFrame, OnStreamEnded, OnStreamError);
+        }
 
         protected virtual void Dispose(bool disposing)
         {
